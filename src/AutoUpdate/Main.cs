@@ -55,7 +55,7 @@ namespace AutoUpdate
             _harmony = new Harmony(Mod.Info.Id);
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
-            string path = Path.GetFullPath(".") + "\\steam_appid.txt";
+            string path = Path.Combine(Path.GetFullPath("."), "steam_appid.txt");
             if (!File.Exists(path))
             {
                 using (StreamWriter outputFile = File.CreateText(path))
