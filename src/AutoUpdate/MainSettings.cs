@@ -53,6 +53,7 @@ namespace AutoUpdate
 		}
 		[Draw("모드 업데이트시 자동 재시작(Auto restart after update)")] public bool AutoRestart = true;
 		[Draw("업데이트하지 않을 모드(Skip update mods)")] public string[] SkipUpdateMods = new string[] { };
+		public string ApiUrl = "https://bot.adofai.gg/api/mods";
 		string searchText = "";
 		bool inSearchUI = false;
 		float lastSearchChange;
@@ -61,7 +62,7 @@ namespace AutoUpdate
 
 		static IEnumerator SearchMods(string searchText)
 		{
-			var req = UnityWebRequest.Get("https://bot.adofai.gg/api/mods?query=" + Uri.EscapeDataString(searchText));
+			var req = UnityWebRequest.Get(Main.Settings.ApiUrl + "?query=" + Uri.EscapeDataString(searchText));
 			yield return req.SendWebRequest();
 			if (req.error != null)
 				yield break;

@@ -43,7 +43,7 @@ namespace AutoUpdate
 				Callback(id);
 				yield break;
 			}
-			var req = UnityWebRequest.Get("https://bot.adofai.gg/api/mods/" + Uri.EscapeUriString(name));
+			var req = UnityWebRequest.Get(Main.Settings.ApiUrl + "/" + Uri.EscapeUriString(name));
 			yield return req.SendWebRequest();
 			if (req.error != null)
 			{
