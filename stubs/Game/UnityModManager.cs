@@ -18,8 +18,9 @@ namespace UnityModManagerNet
             foreach (var entry in modEntries.Where(entry => entry.Info.EntryMethod != null))
             {
                 var method = entry.Info.EntryMethod;
-                var type = Assembly.LoadFrom(Path.Combine(entry.Path, entry.Info.Id + ".dll")).GetType(method[..method.LastIndexOf('.')]);
-                type.GetMethod(method[(method.LastIndexOf('.') + 1)..], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, new object[] { entry });
+                var dot = method.LastIndexOf('.');
+                var type = Assembly.LoadFrom(Path.Combine(entry.Path, entry.Info.Id + ".dll")).GetType(method[..dot]);
+                type.GetMethod(method[(dot + 1)..], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, new object[] { entry });
                 entry.OnToggle(entry, true);
             }
         }
