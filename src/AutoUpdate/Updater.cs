@@ -124,9 +124,10 @@ namespace AutoUpdate
 				checkFiles = Directory.GetFiles(newModPath);
 			}
 
-			foreach (string file in checkFiles)
+			foreach (string file in Directory.GetFiles(newModPath, "*", SearchOption.AllDirectories))
 			{
-				string file2 = Path.Combine(modPath2, Path.GetFileName(file));
+				string file2 = Path.Combine(modPath2, Path.GetRelativePath(newModPath, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(file2));
 				if (File.Exists(file2))
 					File.Delete(file2);
 				Main.Mod.Logger.Log("moving " + file + " to " + file2);
@@ -149,12 +150,12 @@ namespace AutoUpdate
 
 			for (i = 0; i < first.Length; i++)
 			{
-				int secondPart = i < second.Length ? int.Parse(second[i]) : 0;
-				if (int.Parse(first[i]) > secondPart)
+				int secondPart = i < second.Length ? VersionPart(second[i]) : 0;
+				if (VersionPart(first[i]) > secondPart)
 				{
 					return true;
 				} 
-				else if (int.Parse(first[i]) < secondPart)
+				else if (VersionPart(first[i]) < secondPart)
 				{
 					return false;
 				}
@@ -162,6 +163,8 @@ namespace AutoUpdate
 
 			return false;
 		}
+
+		static int VersionPart(string part) => int.TryParse(new string(part.TakeWhile(char.IsDigit).ToArray()), out int number) ? number : 0;
 
 		public static void ForceRestart()
 		{

@@ -111,18 +111,21 @@ namespace AutoUpdate.Tests
         [Fact]
         public void ForceUpdateReplacesOnlyNewerVersions()
         {
-            foreach (var (name, installed, served, folder) in new[] { ("Flat Mod", "1.9.0", "1.10.0", ""), ("Nested", "1.0", "1.0.1", "Nested"), ("Older", "1.10.0", "1.9.0", ""), ("Skipped", "1.0.0", "2.0.0", "") })
+            foreach (var (name, installed, served, folder) in new[] { ("Flat Mod", "1.9.0", "1.10.0", ""), ("Nested", "1.0", "1.0.1", "Nested"), ("Older", "1.10.0", "1.9.0", ""), ("Skipped", "1.0.0", "2.0.0", ""), ("Beta", "1.0.0", "1.0.1-beta", "") })
             {
                 WriteMod(mods, name, installed);
                 WriteMod(api, name, served, folder);
             }
             WriteMod(mods, "Unknown", "1.0.0");
+            WriteMod(api, "Nested", "1.0.1", Path.Combine("Nested", "lang"));
             Load("<SkipUpdateMods><string>Skipped</string></SkipUpdateMods>");
 
             Frame("Force Update");
 
             Assert.Contains("1.10.0", Installed("FlatMod"));
             Assert.Contains("1.0.1", Installed("Nested"));
+            Assert.True(File.Exists(Path.Combine(mods, "Nested", "lang", "Info.json")));
+            Assert.Contains("1.0.1-beta", Installed("Beta"));
             Assert.Contains("1.10.0", Installed("Older"));
             Assert.Contains("1.0.0", Installed("Skipped"));
             Assert.Contains("1.0.0", Installed("Unknown"));
