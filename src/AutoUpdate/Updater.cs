@@ -121,7 +121,6 @@ namespace AutoUpdate
 
 				newModPath = checkDirs[0];
 				Main.Mod.Logger.Log(id + " fixed new mod path : " + newModPath);
-				checkFiles = Directory.GetFiles(newModPath);
 			}
 
 			foreach (string file in Directory.GetFiles(newModPath, "*", SearchOption.AllDirectories))
