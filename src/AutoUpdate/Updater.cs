@@ -51,15 +51,15 @@ namespace AutoUpdate
 				yield break;
 			}
 
-			var json = JsonUtility.FromJson<ADOFAIMod>(req.downloadHandler.text);
-			bool needUpdate = CompareVersionStr(json.version, version);
+			var mod = JsonUtility.FromJson<ADOFAIMod>(req.downloadHandler.text);
+			bool needUpdate = CompareVersionStr(mod.version, version);
 			if (!needUpdate)
 			{
 				Callback(id);
                 yield break;
 			}
-			Main.Mod.Logger.Log("Try updating " + id + ", " + version + " --> " + json.version + ", " + json.parsedDownload);
-            scrController.instance.StartCoroutine(UpdateMod(id, json.parsedDownload, newDownload));
+			Main.Mod.Logger.Log("Try updating " + id + ", " + version + " --> " + mod.version + ", " + mod.parsedDownload);
+            scrController.instance.StartCoroutine(UpdateMod(id, mod.parsedDownload, newDownload));
 		}
 
 		static IEnumerator UpdateMod(string id, string url, bool newDownload = false)
@@ -80,20 +80,20 @@ namespace AutoUpdate
 			RDFile.WriteAllBytes(zipPath, req.downloadHandler.data);
 
 			
-			string modPath = zipPath + "_unzip";
-			if (Directory.Exists(modPath))
-				Directory.Delete(modPath, true);
+			string unzipPath = zipPath + "_unzip";
+			if (Directory.Exists(unzipPath))
+				Directory.Delete(unzipPath, true);
 			Main.Mod.Logger.Log("created " + id + " unzip folder");
-			RDDirectory.CreateDirectory(modPath);
+			RDDirectory.CreateDirectory(unzipPath);
 			Main.Mod.Logger.Log("trying " + id + " unzip");
 			try
 			{
-				ZipUtils.Unzip(zipPath, modPath);
+				ZipUtils.Unzip(zipPath, unzipPath);
 			}
 			catch (Exception ex)
 			{
 				Main.Mod.Logger.Log(id + " unzip failed");
-				Directory.Delete(modPath, true);
+				Directory.Delete(unzipPath, true);
 				RDFile.Delete(zipPath);
 				Callback(id);
 				yield break;
@@ -102,19 +102,19 @@ namespace AutoUpdate
 			Main.Mod.Logger.Log("moving " + id + " zip file");
 
 
-			string modPath2 = Path.Combine(UnityModManager.modsPath, id);
-			if (!Directory.Exists(modPath2))
-				Directory.CreateDirectory(modPath2);
-			string newModPath = modPath;
-			var checkFiles = Directory.GetFiles(modPath);
+			string modPath = Path.Combine(UnityModManager.modsPath, id);
+			if (!Directory.Exists(modPath))
+				Directory.CreateDirectory(modPath);
+			string newModPath = unzipPath;
+			var checkFiles = Directory.GetFiles(unzipPath);
 			if (checkFiles.Length == 0)
 			{
 				Main.Mod.Logger.Log(id + " double directory");
-				var checkDirs = Directory.GetDirectories(modPath);
+				var checkDirs = Directory.GetDirectories(unzipPath);
 				if (checkDirs.Length == 0)
 				{
 					Main.Mod.Logger.Log(id + " unzip failed");
-					Directory.Delete(modPath, true);
+					Directory.Delete(unzipPath, true);
 					Callback(id);
 					yield break;
 				}
@@ -125,15 +125,15 @@ namespace AutoUpdate
 
 			foreach (string file in Directory.GetFiles(newModPath, "*", SearchOption.AllDirectories))
 			{
-				string file2 = Path.Combine(modPath2, Path.GetRelativePath(newModPath, file));
-				Directory.CreateDirectory(Path.GetDirectoryName(file2));
-				if (File.Exists(file2))
-					File.Delete(file2);
-				Main.Mod.Logger.Log("moving " + file + " to " + file2);
-				File.Move(file, file2);
+				string targetFile = Path.Combine(modPath, Path.GetRelativePath(newModPath, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(targetFile));
+				if (File.Exists(targetFile))
+					File.Delete(targetFile);
+				Main.Mod.Logger.Log("moving " + file + " to " + targetFile);
+				File.Move(file, targetFile);
 			}
 
-			Directory.Delete(modPath, true);
+			Directory.Delete(unzipPath, true);
 
             updated = true;
 
