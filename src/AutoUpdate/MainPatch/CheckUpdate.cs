@@ -6,13 +6,12 @@ namespace AutoUpdate.MainPatch
     [HarmonyPatch(typeof(scnLevelSelect), "Start")]
     static class CheckUpdate
     {
-        static bool ModUpdated;
+        static bool UpdatesChecked;
 
         static void Postfix()
         {
-            if (ModUpdated) return;
-            var x = PlayerPrefs.GetInt("AutoUpdate_RestartFlag");
-            if (x == 1)
+            if (UpdatesChecked) return;
+            if (PlayerPrefs.GetInt("AutoUpdate_RestartFlag") == 1)
 			{
                 
 				PlayerPrefs.DeleteKey("AutoUpdate_RestartFlag");
@@ -20,7 +19,7 @@ namespace AutoUpdate.MainPatch
 			}
 			else{
 				Updater.CheckUpdates();
-				ModUpdated = true;
+				UpdatesChecked = true;
             }
         }
     }
