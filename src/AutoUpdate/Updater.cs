@@ -90,7 +90,7 @@ namespace AutoUpdate
 			{
 				ZipUtils.Unzip(zipPath, unzipPath);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				Main.Mod.Logger.Log(id + " unzip failed");
 				Directory.Delete(unzipPath, true);
@@ -145,9 +145,7 @@ namespace AutoUpdate
 		{
 			string[] first = version1.Split('.');
 			string[] second = version2.Split('.');
-			int i;
-
-			for (i = 0; i < first.Length; i++)
+			for (int i = 0; i < first.Length; i++)
 			{
 				int secondPart = i < second.Length ? VersionPart(second[i]) : 0;
 				if (VersionPart(first[i]) > secondPart)
@@ -170,10 +168,10 @@ namespace AutoUpdate
 			Callback("AutoUpdate_Test", false, true);
 		}
 
-		static void Callback(string name, bool newDownload = false, bool forceRestart = false)
+		static void Callback(string id, bool newDownload = false, bool forceRestart = false)
 		{
 			doneMods++;
-			Main.Mod.Logger.Log($"{name}, {doneMods} / {UnityModManager.modEntries.Count} mods done");
+			Main.Mod.Logger.Log($"{id}, {doneMods} / {UnityModManager.modEntries.Count} mods done");
 
 			if (doneMods == UnityModManager.modEntries.Count || newDownload || forceRestart)
 			{
